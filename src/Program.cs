@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal class FeedbackClient : Form {
-    const string Api = "https://feedback.example/api/student-feedback";
+    static readonly string Api = Environment.GetEnvironmentVariable("FEEDBACK_API") ?? "https://feedback.example/api/student-feedback";
     readonly TextBox input = new TextBox();
     readonly Button submit = new Button();
     readonly Label status = new Label();
